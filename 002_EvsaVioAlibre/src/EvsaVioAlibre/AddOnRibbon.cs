@@ -36,9 +36,9 @@ namespace EvsaVioAlibre
         }
 
         /// <summary>
-        /// Id 0 does not match any registered item, so the lookups below return null for it.
+        /// The id of the EvsaVio menu's root, from which the host reads the whole tree.
         /// </summary>
-        public int RootMenuItem => 0;
+        public int RootMenuItem => _menu.Root.Id;
 
         // Called when the user interacts with any of the menus or tab buttons.
         // The first Parameter is the ID associated with the menu item that the user interacted with

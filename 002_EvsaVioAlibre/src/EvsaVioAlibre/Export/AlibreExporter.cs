@@ -399,6 +399,13 @@ namespace EvsaVioAlibre.Export
         }
     }
 
+    /// <summary>What an export wrote: the files, in the temporary folder the caller deletes.</summary>
+    public sealed class ExportResult
+    {
+        public string TempDir;
+        public readonly List<string> Files = new List<string>();
+    }
+
     /// <summary>Snapshot of the active session for the panel fields.</summary>
     public sealed class DocInfo
     {
