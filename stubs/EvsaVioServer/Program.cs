@@ -28,6 +28,7 @@ builder.Services.Configure<FormOptions>(f => f.MultipartBodyLengthLimit = MaxBod
 builder.WebHost.ConfigureKestrel(k =>
 {
     k.Limits.MaxRequestBodySize = MaxBody;
+    k.Limits.MinRequestBodyDataRate = null;
     k.Listen(IPAddress.Loopback, int.Parse(opt["port"]),
         l => l.UseHttps(X509Certificate2.CreateFromPemFile(opt["cert"], opt["key"])));
 });
