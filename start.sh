@@ -3,7 +3,7 @@
 # and browser (see README.md).   ./start.sh [--configs A,B] [file.stl ...]
 set -e
 root=$(cd "$(dirname "$0")" && pwd)
-dotnet build "$root/EvsaVio.sln" -nologo -v q >/dev/null
+dotnet build "$root/EvsaVio.sln" -nologo -v q
 source "$root/stubs/evsavio-server.sh"
 start_evsavio_server
 trap 'kill $EVSAVIO_SERVER_PID 2>/dev/null' EXIT
