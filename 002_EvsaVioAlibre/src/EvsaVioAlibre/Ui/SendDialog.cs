@@ -61,9 +61,10 @@ namespace EvsaVioAlibre.Ui
             _volumeCm3 = AlibreExporter.GetVolumeCm3(session);
             _extentsMm = AlibreExporter.GetExtentsMm(session);
             UpdateEstimate();
-            // A saved token is checked against the server before the account label shows a name;
-            // until then the UI reflects only the local token state.
-            if (_tokens != null && _tokens.IsValid) ValidateTokenAsync();
+            // A saved token is checked against the server once the window exists (the answer is
+            // dropped without a handle) before the account label shows a name; until then the UI
+            // reflects only the local token state.
+            if (_tokens != null && _tokens.IsValid) Load += (s, e) => ValidateTokenAsync();
             else UpdateAuthUi();
             UpdateSendEnabled();
         }
