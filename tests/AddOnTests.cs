@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using AlibreHost;
@@ -11,9 +12,18 @@ using Xunit;
 
 namespace EvsaVio.Tests
 {
-    public class AddOnTests
+    public class AddOnTests : IDisposable
     {
         private static Mesh ReadBack(string path) => StlReader.Read(File.ReadAllBytes(path));
+
+        private static string[] ExportFolders() => Directory.GetDirectories(Path.GetTempPath(), "EvsaVioAlibre_*");
+        private readonly string[] _foldersBefore = ExportFolders();
+
+        /// <summary>Deletes the export folders that the test made.</summary>
+        public void Dispose()
+        {
+            foreach (string dir in ExportFolders().Except(_foldersBefore)) Directory.Delete(dir, true);
+        }
 
         [Fact]
         public void HostBuildsTheEvsaVioMenuFromTheLoadedAddOn()
@@ -31,6 +41,26 @@ namespace EvsaVio.Tests
                 }
             });
             Assert.Equal(new[] { "EvsaVio", "Export", "Send to EvsaVio", "Export the active part/assembly and open it in EvsaVio", "icon" }, tree);
+        }
+
+        [Fact]
+        public void SendWithNoOpenDesignShowsAMessageAndNoDialog()
+        {
+            var host = Ui.Run(() => { var w = new HostWindow(null); w.Show(); return w; });
+            var send = Ui.Run(() => ((ToolStripMenuItem)((ToolStripMenuItem)host.MainMenuStrip.Items[0]).DropDownItems[0]).DropDownItems[0]);
+            bool returned = false;
+            Ui.Run(() => host.BeginInvoke(new Action(() => { send.PerformClick(); returned = true; })));
+            var box = Ui.WaitFor(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "EvsaVio"), f => f != null, 10);
+            var texts = Ui.Run(() =>
+            {
+                var fields = box.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance).Select(f => f.GetValue(box)).OfType<string>().ToArray();
+                box.Close();
+                return fields;
+            });
+            Assert.Contains("Open a part or assembly first, then use Send to EvsaVio.", texts);
+            // The command returns once the message is closed: no Send dialog follows it.
+            Ui.WaitFor(() => returned, done => done, 10);
+            Ui.Run(() => { host.Dispose(); return 0; });
         }
 
         [Fact]

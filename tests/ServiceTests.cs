@@ -156,13 +156,71 @@ namespace EvsaVio.Tests
             Assert.StartsWith("HTTP 401 on /files/TempUpload", ex.Message);
         }
 
+        private static readonly string EvsaVioDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".evsavio");
+        private static readonly string TokenFile = Path.Combine(EvsaVioDir, "oauth_alibre.json");
+
+        /// <summary>
+        /// Shows the Send dialog on a part, as the host does, with these tokens saved. The window is
+        /// made a second after the dialog, when the service may already have answered.
+        /// </summary>
+        private static SendDialog ShowWith(Tokens saved)
+        {
+            TokenStore.Save(saved);
+            var part = Fixtures.Open(new[] { "cube" });
+            var dlg = Ui.Run(() => new SendDialog(part));
+            Thread.Sleep(1000);
+            return Ui.Run(() => { dlg.Show(); return dlg; });
+        }
+
+        private static string Account(SendDialog d) => Fixtures.Field<Label>(d, "_lblAccount").Text;
+
+        [Fact]
+        public void ASavedSignInIsRefreshedWhenTheServiceRefusesItsAccessTokenAndDroppedWhenItRefusesBoth()
+        {
+            var old = SignIn();
+            var dlg = ShowWith(new Tokens { AccessToken = "refused", RefreshToken = old.RefreshToken });
+            Ui.WaitFor(() => Account(dlg), t => t == "Signed in as " + User);
+            Ui.Run(() => { dlg.Dispose(); return 0; });
+            var saved = TokenStore.Load();
+            Assert.NotEqual(old.RefreshToken, saved.RefreshToken);
+            Assert.Equal(User, ApiClient.UserDisplayName(ApiClient.GetUser(saved.AccessToken)));
+
+            dlg = ShowWith(new Tokens { AccessToken = "refused", RefreshToken = "refused" });
+            Ui.WaitFor(() => File.Exists(TokenFile), exists => !exists);
+            Assert.Equal("Not signed in", Ui.Run(() => Account(dlg)));
+            Ui.Run(() => { dlg.Dispose(); return 0; });
+        }
+
+        [Fact]
+        public void LogOutSignsOutAndRemovesTheTokenFile()
+        {
+            var dlg = ShowWith(SignIn());
+            Ui.WaitFor(() => Account(dlg), t => t == "Signed in as " + User);
+            string account = Ui.Run(() => { Fixtures.Field<Button>(dlg, "_btnLogout").PerformClick(); var a = Account(dlg); dlg.Dispose(); return a; });
+            Assert.Equal("Not signed in", account);
+            Assert.False(File.Exists(TokenFile));
+        }
+
+        [Fact]
+        public void SettingsComeFromTheEnvFileAndTheEnvironmentOverridesIt()
+        {
+            string env = Path.Combine(EvsaVioDir, ".env");
+            Directory.CreateDirectory(EvsaVioDir);
+            File.WriteAllText(env, "# EvsaVio\nSP_DEBUG=\"yes\"\nSP_BASE_DOMAIN=from-the-file.example\n");
+            try
+            {
+                Config.Reload();
+                Assert.True(Config.DebugEnabled());
+                Assert.Equal(Environment.GetEnvironmentVariable("SP_BASE_DOMAIN"), Config.BaseDomain());
+            }
+            finally { File.Delete(env); Config.Reload(); }
+        }
+
         [Fact]
         public void DialogSendsWhenSignedInAndANewDialogRestoresThePreferences()
         {
-            var part = Fixtures.Open(new[] { "cube" });
-            TokenStore.Save(SignIn());
-            var dlg = Ui.Run(() => { var d = new SendDialog(part); d.Show(); return d; });
-            Ui.WaitFor(() => Fixtures.Field<Label>(dlg, "_lblAccount").Text, t => t == "Signed in as " + User);
+            var dlg = ShowWith(SignIn());
+            Ui.WaitFor(() => Account(dlg), t => t == "Signed in as " + User);
             Ui.Run(() =>
             {
                 Fixtures.Field<ComboBox>(dlg, "_cmbFormat").SelectedItem = "3MF";
@@ -178,7 +236,7 @@ namespace EvsaVio.Tests
             TokenStore.Clear();
             var restored = Ui.Run(() =>
             {
-                using (var d = new SendDialog(part))
+                using (var d = new SendDialog(Fixtures.Open(new[] { "cube" })))
                     return Fixtures.Field<ComboBox>(d, "_cmbFormat").SelectedItem + " " + Fixtures.Field<ComboBox>(d, "_cmbQuality").SelectedItem;
             });
             Assert.Equal("3MF Coarse", restored);
