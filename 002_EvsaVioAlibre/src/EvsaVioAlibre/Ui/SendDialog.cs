@@ -305,6 +305,7 @@ namespace EvsaVioAlibre.Ui
             {
                 string name = null;
                 bool ok = false;
+                Tokens fresh = null;
                 try
                 {
                     var user = ApiClient.GetUser(tokens.AccessToken);
@@ -325,8 +326,7 @@ namespace EvsaVioAlibre.Ui
                             {
                                 var user = ApiClient.GetUser(refreshed.AccessToken);
                                 name = ApiClient.UserDisplayName(user);
-                                _tokens = refreshed.ToTokens();
-                                TokenStore.Save(_tokens);
+                                fresh = refreshed.ToTokens();
                                 ok = true;
                             }
                             catch { ok = false; }
@@ -336,12 +336,16 @@ namespace EvsaVioAlibre.Ui
                 bool okFinal = ok;
                 string nameFinal = name ?? "";
                 // The form may have been closed while the request ran; BeginInvoke on a form
-                // without a handle throws, so the result is dropped instead.
-                if (!IsHandleCreated) return;
+                // without a handle throws, so the result is dropped instead, but refreshed tokens
+                // are still saved unless the user signed out or in anew before closing.
+                if (!IsHandleCreated) { if (fresh != null && _tokens == tokens) TokenStore.Save(fresh); return; }
                 BeginInvoke(new Action(() =>
                 {
+                    // A sign-out or new sign-in meanwhile replaced the token set that was checked.
+                    if (_tokens != tokens) return;
                     if (okFinal)
                     {
+                        if (fresh != null) TokenStore.Save(_tokens = fresh);
                         _userName = nameFinal;
                     }
                     else
@@ -472,14 +476,15 @@ namespace EvsaVioAlibre.Ui
                 // page; if the loop stopped early, the failure message is shown and no URL is
                 // opened.
                 string openUrl = (export.Files.Count == 1) ? lastUrl : ApiClient.MakePanelUrl();
+                // The temporary export folder is deleted after success and after failure alike,
+                // and when the dialog has closed, since the files are read into memory before
+                // each upload.
+                CleanupTemp(export);
                 if (!IsHandleCreated) return;
                 BeginInvoke(new Action(() =>
                 {
                     _progress.Visible = false;
                     SetBusy(false);
-                    // The temporary export folder is deleted after success and after failure
-                    // alike, since the files are read into memory before each upload.
-                    CleanupTemp(export);
                     if (errorFinal != null)
                     {
                         SetStatus("Upload failed: " + errorFinal, true);
