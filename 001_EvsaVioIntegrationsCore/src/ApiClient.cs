@@ -129,9 +129,11 @@ namespace EvsaVio.Integrations.Core
             // Callers must send this exact value as Content-Type, since it names the boundary.
             contentType = "multipart/form-data; boundary=" + boundary;
 
-            // fileName is inserted unescaped into the part header.
+            // A quote or line break in fileName is percent-encoded, as browsers do, so it cannot
+            // end the quoted name or the part header.
             string start = "--" + boundary + "\r\n"
-                         + "Content-Disposition: form-data; name=\"file\"; filename=\"" + fileName + "\"\r\n"
+                         + "Content-Disposition: form-data; name=\"file\"; filename=\""
+                         + fileName.Replace("\"", "%22").Replace("\r", "%0D").Replace("\n", "%0A") + "\"\r\n"
                          + "Content-Type: application/octet-stream\r\n\r\n";
             string end = "\r\n--" + boundary + "--\r\n";
 

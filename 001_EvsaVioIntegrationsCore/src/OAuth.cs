@@ -164,7 +164,7 @@ namespace EvsaVio.Integrations.Core
                     var resp = Http.Client.SendAsync(req).GetAwaiter().GetResult();
                     string text = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                     if (!resp.IsSuccessStatusCode)
-                        return AuthResult.Fail("HTTP " + (int)resp.StatusCode + ": " + Truncate(text, LoginTimeoutSeconds));
+                        return AuthResult.Fail("HTTP " + (int)resp.StatusCode + ": " + Truncate(text, 200));
                     var obj = Json.Parse(text);
                     string access = Json.GetString(obj, "access_token");
                     string refresh = Json.GetString(obj, "refresh_token");
