@@ -88,7 +88,7 @@ namespace EvsaVio.Integrations.Core
             foreach (var kv in ParseEnvFile(Path.Combine(AddinDir(), ".env"))) config[kv.Key] = kv.Value;
             // Environment variables override only the four default keys; any other key comes from
             // the files alone.
-            foreach (string k in new List<string>(Defaults().Keys))
+            foreach (string k in Defaults().Keys)
             {
                 string env = Environment.GetEnvironmentVariable(k);
                 if (env != null) config[k] = env;

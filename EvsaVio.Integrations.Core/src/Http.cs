@@ -17,11 +17,7 @@ namespace EvsaVio.Integrations.Core
         static Http()
         {
             // |= adds TLS 1.2 while keeping any protocols that are already enabled.
-            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; }
-            catch
-            {
-                try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
-            }
+            try { ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12; } catch { }
             // Ten minutes, since a single request may carry a file part of nearly 99 MB.
             _client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
         }
