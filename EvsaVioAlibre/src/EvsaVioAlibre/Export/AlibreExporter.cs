@@ -342,7 +342,7 @@ namespace EvsaVioAlibre.Export
         {
             var list = new List<IADConfiguration>();
             if (c == null) return list;
-            try { foreach (IADConfiguration k in c) if (k != null) list.Add(k); } catch { }
+            try { foreach (IADConfiguration cfg in c) if (cfg != null) list.Add(cfg); } catch { }
             return list;
         }
 

@@ -20,7 +20,7 @@ namespace EvsaVioAlibre.Ui
     {
         private readonly IADSession _session;
         private readonly DocInfo _doc;
-        private readonly PreferenceStore _prefs = new PreferenceStore("alibre", AlibreProfile.DefaultPrefs());
+        private readonly PreferenceStore _prefs = new PreferenceStore(AlibreProfile.PrefsSubdir, AlibreProfile.DefaultPrefs());
 
         private Tokens _tokens;
         private string _userName = "";
@@ -333,8 +333,6 @@ namespace EvsaVioAlibre.Ui
                         }
                     }
                 }
-                bool okFinal = ok;
-                string nameFinal = name ?? "";
                 // The form may have been closed while the request ran; BeginInvoke on a form
                 // without a handle throws, so the result is dropped instead, but refreshed tokens
                 // are still saved unless the user signed out or in anew before closing.
@@ -343,10 +341,10 @@ namespace EvsaVioAlibre.Ui
                 {
                     // A sign-out or new sign-in meanwhile replaced the token set that was checked.
                     if (_tokens != tokens) return;
-                    if (okFinal)
+                    if (ok)
                     {
                         if (fresh != null) TokenStore.Save(_tokens = fresh);
-                        _userName = nameFinal;
+                        _userName = name ?? "";
                     }
                     else
                     {
@@ -470,8 +468,6 @@ namespace EvsaVioAlibre.Ui
                     error = ex.Message;
                 }
 
-                string errorFinal = error;
-                int uploadedFinal = uploaded;
                 // With several files the dashboard panel is opened rather than one file's import
                 // page; if the loop stopped early, the failure message is shown and no URL is
                 // opened.
@@ -485,13 +481,13 @@ namespace EvsaVioAlibre.Ui
                 {
                     _progress.Visible = false;
                     SetBusy(false);
-                    if (errorFinal != null)
+                    if (error != null)
                     {
-                        SetStatus("Upload failed: " + errorFinal, true);
+                        SetStatus("Upload failed: " + error, true);
                         return;
                     }
-                    SetStatus(uploadedFinal > 1
-                        ? "Uploaded " + uploadedFinal + " files — opening EvsaVio."
+                    SetStatus(uploaded > 1
+                        ? "Uploaded " + uploaded + " files — opening EvsaVio."
                         : "Upload complete — opening EvsaVio.", false);
                     OpenBrowser(openUrl);
                 }));
@@ -519,7 +515,7 @@ namespace EvsaVioAlibre.Ui
 
         private ExportOptions ReadOptions()
         {
-            var o = new ExportOptions
+            return new ExportOptions
             {
                 Format = ((_cmbFormat.SelectedItem as string) ?? "STL").ToLowerInvariant(),
                 Configuration = _chkAllConfigs.Checked ? "" : (_cmbConfig.SelectedItem as string ?? ""),
@@ -528,7 +524,6 @@ namespace EvsaVioAlibre.Ui
                 SelectedObjects = ReadSelectedObjects(),
                 OneFilePerObject = _chkOnePerObject != null && _chkOnePerObject.Checked,
             };
-            return o;
         }
 
         private void ApplySavedPrefs()
